@@ -60,6 +60,16 @@ namespace HIDTool.Tests
             Assert.Equal(new[] { "Set Color 0xFF8800", "Get Color: 0xFF0088FF", "Set Color 0x123456", "Get Color: 0xFF563412" }, output.Skip(1));
         }
 
+        [Theory]
+        [InlineData("0x5A")]
+        [InlineData("0x6A")]
+        public void NamedCommandsPrintFirmwareVersionAndSerial(string protocol)
+        {
+            var output = Run("0x1111", "0x2222", "0x3333", "0x4444", "0x55", protocol, "FWVer", "Serial");
+
+            Assert.Equal(new[] { "FWVer: 0.36.220821.1930", "Serial: HT0123456789" }, output);
+        }
+
         [Fact]
         public async Task UnpromptedReportIsKeptUntilCleared()
         {

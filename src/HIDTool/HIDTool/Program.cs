@@ -18,7 +18,7 @@ namespace HIDTool
         private static readonly Dictionary<string, byte[]> Commands6A = new Dictionary<string, byte[]>
         {
             { "FWVer", new byte[] { 0x6A, 0x09, 0x02, 0x00, 0x01, 0x00} },
-            { "Serial", new byte[] { 0x5A, 0x09, 0x01, 0x00, 0x03 } },
+            { "Serial", new byte[] { 0x6A, 0x09, 0x01, 0x00, 0x03 } },
         };
 
         static void Main(string[] args)
@@ -98,6 +98,20 @@ namespace HIDTool
                             {
                                 Console.WriteLine("Set Color: " + ex.Message);
                             }
+                        }
+                    }
+                    else if (commands.ContainsKey(args[i]))
+                    {
+                        try
+                        {
+                            var cmd = commands[args[i]];
+                            var value = Enumerable.Skip(hidDevice.SendData(cmd).GetAwaiter().GetResult(), cmd.Length).ToArray();
+                            var text = args[i] == "FWVer" ? FirmwareModuleVersionConverter(BitConverter.ToUInt32(value, 0)) : Encoding.ASCII.GetString(value);
+                            Console.WriteLine(string.Format("{0}: {1}", args[i], text));
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine(args[i] + ": " + ex.Message);
                         }
                     }
                 }
