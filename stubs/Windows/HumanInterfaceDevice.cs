@@ -39,6 +39,9 @@ namespace Windows.Devices.HumanInterfaceDevice
 
         public event Action<HidDevice, HidInputReportReceivedEventArgs> InputReportReceived;
 
+        // Set to simulate the device being unplugged: sending an output report then fails.
+        public bool Unplugged { get; set; }
+
         public static string GetDeviceSelector(ushort usagePage, ushort usageId, ushort vendorId, ushort productId)
         {
             return string.Format("HID\\VID_{0:X4}&PID_{1:X4}&UP_{2:X4}&U_{3:X4}", vendorId, productId, usagePage, usageId);
@@ -57,8 +60,14 @@ namespace Windows.Devices.HumanInterfaceDevice
         }
 
         // Output report: report id, mode, command, size (0x6A: two bytes little-endian, else one), payload.
+        // The answer has the same form, padded like the output report to ReportLength bytes.
         public Task SendOutputReportAsync(HidOutputReport report)
         {
+            if (Unplugged)
+            {
+                return Task.FromException(new IOException("The device is not connected."));
+            }
+
             var data = ((Buffer)report.Data).Bytes;
             var sizeLength = data[1] == 0x6A ? 2 : 1;
             var size = sizeLength == 2 ? BitConverter.ToUInt16(data, 3) : data[3];
@@ -68,7 +77,7 @@ namespace Windows.Devices.HumanInterfaceDevice
             {
                 var answer = payload.Concat(value).ToArray();
                 var sizeBytes = BitConverter.GetBytes((ushort)answer.Length).Take(sizeLength);
-                var reply = new byte[] { data[0], data[1], data[2] }.Concat(sizeBytes).Concat(answer).ToArray();
+                var reply = new byte[] { data[0], data[1], data[2] }.Concat(sizeBytes).Concat(answer).Concat(new byte[ReportLength]).Take(ReportLength).ToArray();
                 Task.Run(() => SendInputReport(reply));
             }
 

@@ -39,6 +39,12 @@ namespace HIDTool.Tests
             return hidDevice;
         }
 
+        private static async Task<HidDevice> Device()
+        {
+            var devices = await DeviceInformation.FindAllAsync(HidDevice.GetDeviceSelector(0x3333, 0x4444, 0x1111, 0x2222));
+            return await HidDevice.FromIdAsync(devices[0].Id, Windows.Storage.FileAccessMode.ReadWrite);
+        }
+
         [Fact]
         public void FewerThanSixArgumentsPrintUsage()
         {
@@ -74,8 +80,7 @@ namespace HIDTool.Tests
         public async Task UnpromptedReportIsKeptUntilCleared()
         {
             var hidDevice = await Open();
-            var devices = await DeviceInformation.FindAllAsync(HidDevice.GetDeviceSelector(0x3333, 0x4444, 0x1111, 0x2222));
-            var device = await HidDevice.FromIdAsync(devices[0].Id, Windows.Storage.FileAccessMode.ReadWrite);
+            var device = await Device();
 
             device.SendInputReport(new byte[] { 0x55, 0x6A, 0x30, 0x01, 0x00, 0x07 });
             Assert.Equal(new byte[] { 0x6A, 0x30, 0x01, 0x00, 0x07 }, await hidDevice.WaitAndGetCallback(0));
@@ -85,12 +90,17 @@ namespace HIDTool.Tests
         }
 
         [Fact]
-        public async Task UnknownCommandTimesOutAndTheNextCommandIsAnswered()
+        public async Task UnansweredOrUnsentCommandDoesNotStopTheNextCommand()
         {
             var hidDevice = await Open();
+            var device = await Device();
+            var getColor = new byte[] { 0x6A, 0x49, 0x01, 0x00, 0x00 };
 
             await Assert.ThrowsAsync<TimeoutException>(() => hidDevice.SendData(new byte[] { 0x5A, 0x7F, 0x01, 0x00 }));
-            var answer = await hidDevice.SendData(new byte[] { 0x6A, 0x49, 0x01, 0x00, 0x00 });
+            device.Unplugged = true;
+            await Assert.ThrowsAsync<IOException>(() => hidDevice.SendData(getColor));
+            device.Unplugged = false;
+            var answer = await hidDevice.SendData(getColor).WaitAsync(TimeSpan.FromSeconds(5));
 
             Assert.Equal(new byte[] { 0x6A, 0x49, 0x04, 0x00, 0x00 }, answer.Take(5));
         }

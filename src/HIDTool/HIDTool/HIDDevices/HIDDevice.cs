@@ -49,8 +49,8 @@ namespace HIDTool.HIDDevices
             DataReader dataReader = DataReader.FromBuffer(report.Data);
             byte[] data = new byte[report.Data.Length];
             dataReader.ReadBytes(data);
-            ushort size = BitConverter.ToUInt16(data, 3);
-            byte[] result = data.Skip(1).Take(size + 4).ToArray();
+            ushort size = data[1] == 0x5A ? data[3] : BitConverter.ToUInt16(data, 3);
+            byte[] result = data.Skip(1).Take(size + (data[1] == 0x5A ? 3 : 4)).ToArray();
             var commandInfo = GetCommandInfo(result);
             if (commandInfo != null)
             {
@@ -76,7 +76,16 @@ namespace HIDTool.HIDDevices
             commandInfoList.Add(commandInfo);
 
             await mutex.WaitAsync();
-            await hidDevice.SendOutputReportAsync(report);
+            try
+            {
+                await hidDevice.SendOutputReportAsync(report);
+            }
+            catch
+            {
+                commandInfoList.Remove(commandInfo);
+                mutex.Release();
+                throw;
+            }
 
             var result = await TimeoutAfter(commandInfo.TaskCompletionSource.Task, CALLTIMEOUT);
 
