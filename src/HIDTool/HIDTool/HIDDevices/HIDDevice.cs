@@ -49,8 +49,9 @@ namespace HIDTool.HIDDevices
             DataReader dataReader = DataReader.FromBuffer(report.Data);
             byte[] data = new byte[report.Data.Length];
             dataReader.ReadBytes(data);
-            ushort size = data[1] == 0x5A ? data[3] : BitConverter.ToUInt16(data, 3);
-            byte[] result = data.Skip(1).Take(size + (data[1] == 0x5A ? 3 : 4)).ToArray();
+            var sizeLength = data[1] == 0x5A ? 1 : 2;
+            ushort size = sizeLength == 1 ? data[3] : BitConverter.ToUInt16(data, 3);
+            byte[] result = data.Skip(1).Take(size + 2 + sizeLength).ToArray();
             var commandInfo = GetCommandInfo(result);
             if (commandInfo != null)
             {
