@@ -70,7 +70,7 @@ namespace HIDTool
                             {
                                 var cmd = new byte[] { 0x6A, 0x49, 0x01, 0x00, 0x00 };
                                 var output = hidDevice.SendData(cmd).GetAwaiter().GetResult();
-                                var color = BitConverter.ToInt32(Enumerable.Concat(Enumerable.Take(Enumerable.Skip(output, 5), 3), new byte[] { 0xFF }).ToArray(), 0);
+                                var color = BitConverter.ToInt32(output.Skip(5).Take(3).Concat(new byte[] { 0xFF }).ToArray(), 0);
                                 Console.WriteLine(string.Format("Get Color: 0x{0:X8}", color));
                                 Environment.ExitCode = color;
                             }
@@ -105,7 +105,7 @@ namespace HIDTool
                         try
                         {
                             var cmd = commands[args[i]];
-                            var value = Enumerable.Skip(hidDevice.SendData(cmd).GetAwaiter().GetResult(), cmd.Length).ToArray();
+                            var value = hidDevice.SendData(cmd).GetAwaiter().GetResult().Skip(cmd.Length).ToArray();
                             var text = args[i] == "FWVer" ? FirmwareModuleVersionConverter(BitConverter.ToUInt32(value, 0)) : Encoding.ASCII.GetString(value);
                             Console.WriteLine(string.Format("{0}: {1}", args[i], text));
                         }
