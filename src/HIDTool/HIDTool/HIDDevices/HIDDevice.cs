@@ -43,7 +43,7 @@ namespace HIDTool.HIDDevices
 
         private void HidDevice_InputReportReceived(HidDevice sender, HidInputReportReceivedEventArgs args)
         {
-            System.Threading.Thread.Sleep(100);
+            Thread.Sleep(100);
             var report = args.Report;
 
             DataReader dataReader = DataReader.FromBuffer(report.Data);
@@ -113,31 +113,27 @@ namespace HIDTool.HIDDevices
 
         private HIDCommandInfo PrepareCommandInfo(byte[] data)
         {
-            var taskCompletionSource = new TaskCompletionSource<byte[]>();
-
             byte mode = data[0];
             byte[] cmdKey = new byte[] { data[1] };
             if (mode == 0x5A)
             {
                 if (data.Length >= 4)
                 {
-                    byte[] cmdRange = new byte[] { data[3] };
-                    cmdKey = cmdKey.Concat(cmdRange).ToArray();
+                    cmdKey = cmdKey.Concat(new byte[] { data[3] }).ToArray();
                 }
             }
             else if (mode == 0x6A)
             {
                 if (data.Length >= 5)
                 {
-                    byte[] cmdRange = new byte[] { data[4] };
-                    cmdKey = cmdKey.Concat(cmdRange).ToArray();
+                    cmdKey = cmdKey.Concat(new byte[] { data[4] }).ToArray();
                 }
             }
 
             return new HIDCommandInfo
             {
                 CommandKey = cmdKey,
-                TaskCompletionSource = taskCompletionSource
+                TaskCompletionSource = new TaskCompletionSource<byte[]>()
             };
         }
 
@@ -177,7 +173,6 @@ namespace HIDTool.HIDDevices
 
         public void ClearCallback()
         {
-            callback = null;
             callback = new byte[0];
         }
     }
